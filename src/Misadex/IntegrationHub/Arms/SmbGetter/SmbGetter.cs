@@ -170,8 +170,10 @@ namespace Misadex.IntegrationHub.Arms.SmbGetter
         {
             try
             {
+                // MoveTo points the FileInfo at its new place, so the source is taken first.
+                var source = file.FullName;
                 var moved = MoveFile(file, _config.SmbSharePath, _config.MoveSourceFilesAfterTransferTo.Trim(), DateTime.Now);
-                Log.Information($"Moved file {file} to {moved}");
+                Log.Information($"Moved file {source} to {moved}");
             }
             catch (Exception e)
             {

@@ -1,0 +1,14 @@
+namespace Misadex.IntegrationHub.Models
+{
+    /// <summary>
+    /// What an arm needs before it can ask the orchestrator for its configuration.
+    /// </summary>
+    public class ArmStaticConfiguration
+    {
+        public required string ArmId { get; set; }
+        public required string ApiKey { get; set; }
+        public required string OrchestratorApiBaseUrl { get; set; }
+        public string? MonitorUrl { get; set; }
+        public string? MonitorSystemName { get; set; }
+    }
+}

@@ -5,12 +5,17 @@ namespace Misadex.IntegrationHub.Tests
 {
     public class SmbGetterTests
     {
+        private static SmbGetterConfig config(string share, Action<SmbGetterConfig> set)
+        {
+            var config = new SmbGetterConfig { SmbSharePath = share, DestinationBucketName = "inbox" };
+            set(config);
+            return config;
+        }
+
         private static SmbGetter getter(Orchestrator ork, Action<SmbGetterConfig> set)
         {
-            var config = new SmbGetterConfig { SmbSharePath = ork.Share, DestinationBucketName = "inbox" };
-            set(config);
             var arm = ork.Arm();
-            return new SmbGetter(config, new OrkApiClient(arm), new ArmHeartbeatTracker(arm));
+            return new SmbGetter(config(ork.Share, set), new OrkApiClient(arm), new ArmHeartbeatTracker(arm));
         }
 
         [Fact]
@@ -83,12 +88,7 @@ namespace Misadex.IntegrationHub.Tests
         public void ConfigurationErrorNamesEachRule()
         {
             var share = Path.Combine(Path.GetTempPath(), "share");
-            string? error(Action<SmbGetterConfig> set)
-            {
-                var config = new SmbGetterConfig { SmbSharePath = share, DestinationBucketName = "inbox" };
-                set(config);
-                return config.ConfigurationError();
-            }
+            string? error(Action<SmbGetterConfig> set) => config(share, set).ConfigurationError();
 
             Assert.Contains("empty", error(c => c.SmbSharePath = " "));
             Assert.Contains("transferred again", error(c => { }));

@@ -33,11 +33,10 @@ namespace Misadex.IntegrationHub.Arms.SmbGetter
             var runStart = DateTimeOffset.UtcNow;
 
             List<FileInfo> files = new List<FileInfo>();
-            var isRecursive = _config.SearchRecursive;
 
             var searchOption = new EnumerationOptions()
             {
-                RecurseSubdirectories = isRecursive,
+                RecurseSubdirectories = _config.SearchRecursive,
                 MatchCasing = _config.WildcardPatternsAreCaseSensitive ? MatchCasing.CaseSensitive : MatchCasing.CaseInsensitive,
                 ReturnSpecialDirectories = false,
                 MatchType = MatchType.Simple,

@@ -154,9 +154,9 @@ namespace Misadex.IntegrationHub.Arms.SmbGetter
 
             while(File.Exists(target))
             { 
-                var s = counter == 1 ? suffix : $"{suffix}-{counter}";
+                var attemptSuffix = counter == 1 ? suffix : $"{suffix}-{counter}";
                 // E.g. report.csv, then report_{suffix}.csv, then report_{suffix}-2.csv.
-                target = Path.Combine(targetFolderForFile, $"{Path.GetFileNameWithoutExtension(file.Name)}_{s}{file.Extension}");
+                target = Path.Combine(targetFolderForFile, $"{Path.GetFileNameWithoutExtension(file.Name)}_{attemptSuffix}{file.Extension}");
                 counter++;
             }
 

@@ -19,8 +19,8 @@ namespace Misadex.IntegrationHub.Arms.SmbGetter
         /// </summary>
         protected override async Task DoWork()
         {
-            var sg = new SmbGetter(Config, ApiClient, HeartbeatTracker);
-            await sg.Execute();
+            var smbGetter = new SmbGetter(Config, ApiClient, HeartbeatTracker);
+            await smbGetter.Execute();
         }
 
         /// <summary>

@@ -1,6 +1,4 @@
 using Misadex.IntegrationHub.Models.ArmImplementation;
-using System.ComponentModel.DataAnnotations;
-using System.ComponentModel.DataAnnotations.Schema;
 
 namespace Misadex.IntegrationHub.Arms.SmbGetter
 {

@@ -1,5 +1,3 @@
-using Misadex.IntegrationHub.Models;
-
 namespace Misadex.IntegrationHub.Arms.SmbGetter
 {
     public class SmbGetterState

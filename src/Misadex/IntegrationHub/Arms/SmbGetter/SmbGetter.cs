@@ -186,8 +186,8 @@ namespace Misadex.IntegrationHub.Arms.SmbGetter
             // window.
             _state.LastExecution = runStart;
 
-                Log.Information("Sending updated state to server");
-                await _apiClient.SetState(_state);
+            Log.Information("Sending updated state to server");
+            await _apiClient.SetState(_state);
         }
     }
 }

@@ -38,11 +38,11 @@ namespace Misadex.IntegrationHub.Tests
             await using var ork = await Orchestrator.Start();
             var moveTo = Directory.CreateTempSubdirectory().FullName;
             var source = ork.Write("sub/r.csv", "first");
-            var sg = getter(ork, c => (c.SearchRecursive, c.MoveSourceFilesAfterTransferTo) = (true, moveTo));
+            var smbGetter = getter(ork, c => (c.SearchRecursive, c.MoveSourceFilesAfterTransferTo) = (true, moveTo));
 
-            await sg.Execute();
+            await smbGetter.Execute();
             ork.Write("sub/r.csv", "second");
-            await sg.Execute();
+            await smbGetter.Execute();
 
             Assert.False(File.Exists(source));
             Assert.Equal("first", File.ReadAllText(Path.Combine(moveTo, "sub", "r.csv")));
@@ -75,10 +75,10 @@ namespace Misadex.IntegrationHub.Tests
         {
             await using var ork = await Orchestrator.Start();
             var source = ork.Write("a.csv", "a");
-            var sg = getter(ork, c => c.DeleteSourceFilesAfterTransfer = true);
+            var smbGetter = getter(ork, c => c.DeleteSourceFilesAfterTransfer = true);
             await ork.App.StopAsync();
 
-            await Assert.ThrowsAnyAsync<HttpRequestException>(sg.Execute);
+            await Assert.ThrowsAnyAsync<HttpRequestException>(smbGetter.Execute);
 
             Assert.True(File.Exists(source));
             Assert.False(File.Exists(Path.Combine(ork.Data, "arms/arm.state.json")));
